@@ -19,7 +19,7 @@ namespace SOLNOTEC.Devices
 	// A YoLink device as it was reported: what it is, its name, whether it is
 	// reachable, and the properties it reports. Later reports are laid over
 	// earlier ones rather than replacing them.
-	public class YoLinkState
+	public partial class YoLinkState
 	{
 		/// <summary>
 		/// Stays false until the first report passes through take, or until takeFrom copies a
@@ -50,7 +50,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Id;
 		}
-		private void set_Id(string value)
+		private void setId(string value)
 		{
 			_Id = value;
 		}
@@ -67,7 +67,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Type;
 		}
-		private void set_Type(string value)
+		private void setType(string value)
 		{
 			_Type = value;
 		}
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Model;
 		}
-		private void set_Model(string value)
+		private void setModel(string value)
 		{
 			_Model = value;
 		}
@@ -87,7 +87,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Token;
 		}
-		private void set_Token(string value)
+		private void setToken(string value)
 		{
 			_Token = value;
 		}
@@ -97,7 +97,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _ParentId;
 		}
-		private void set_ParentId(string value)
+		private void setParentId(string value)
 		{
 			_ParentId = value;
 		}
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Online;
 		}
-		private void set_Online(bool value)
+		private void setOnline(bool value)
 		{
 			_Online = value;
 		}
@@ -117,7 +117,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _hasState;
 		}
-		private void set_hasState(bool value)
+		private void setHasState(bool value)
 		{
 			_hasState = value;
 		}
@@ -155,13 +155,13 @@ namespace SOLNOTEC.Devices
 
 			// The setters are private, so parse is the only way to give a record its identity;
 			// properties and hasState stay empty until take runs.
-			state.set_Id(id);
+			state.setId(id);
 			state.Name = text(o[ RawKey.Name ]);
-			state.set_Type(type);
+			state.setType(type);
 
-			state.set_Model(text(o[ RawKey.Model ]));
-			state.set_Token(text(o[ RawKey.Token ]));
-			state.set_ParentId(text(o[ RawKey.ParentId ]));
+			state.setModel(text(o[ RawKey.Model ]));
+			state.setToken(text(o[ RawKey.Token ]));
+			state.setParentId(text(o[ RawKey.ParentId ]));
 
 			return state;
 		}
@@ -195,7 +195,7 @@ namespace SOLNOTEC.Devices
 			lock( _guard )
 			{
 				// Reachability - only taken when reported as yes or no
-				if( body[ RawKey.Online ] is JToken online && online.Type == JTokenType.Boolean ) { set_Online( (bool) online ); }
+				if( body[ RawKey.Online ] is JToken online && online.Type == JTokenType.Boolean ) { setOnline( (bool) online ); }
 
 				// Status - the nested state object, used in place of the body
 				//   when the body's properties all qualify
@@ -211,7 +211,7 @@ namespace SOLNOTEC.Devices
 
 				// Set even when the report held no properties, so hasState means a report arrived,
 				// not that any value is known.
-				set_hasState( true );
+				setHasState( true );
 			}
 		}
 
@@ -236,16 +236,16 @@ namespace SOLNOTEC.Devices
 				Name = other.Name;
 				// An empty token in the other record keeps the one stored here, while Name and
 				// Online are always taken, even when empty or false.
-				set_Token( other.Token != String.Empty ? other.Token : Token );
+				setToken( other.Token != String.Empty ? other.Token : Token );
 
-				set_Online( other.Online );
+				setOnline( other.Online );
 
 				// Keys present only here are kept, and keys in both take the other's value; the
 				// values come from the clone, so the other record's own tokens are not shared.
 				foreach (JProperty one in properties.Properties()) { _properties[ one.Name ] = one.Value; }
 
 				// hasState is only ever raised here, never cleared.
-				if (other.hasState) { set_hasState( true ); }
+				if (other.hasState) { setHasState( true ); }
 			}
 		}
 
@@ -278,7 +278,7 @@ namespace SOLNOTEC.Devices
 		{
 			lock (_guard)
 			{
-				set_Online( true );
+				setOnline( true );
 			}
 		}
 
@@ -372,8 +372,8 @@ namespace SOLNOTEC.Devices
 		public YoLinkThermostat(SOLNOTECYoLink owner, YoLinkState state)
 		{
 			// Owner and State are set before establish and update, which read them.
-			set_Owner(owner);
-			set_State(state);
+			setOwner(owner);
+			setState(state);
 
 			YoLinkDevice.establish(this, owner, state);
 
@@ -426,7 +426,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _Owner;
 		}
-		private void set_Owner(SOLNOTECYoLink value)
+		private void setOwner(SOLNOTECYoLink value)
 		{
 			_Owner = value;
 		}
@@ -436,7 +436,7 @@ namespace SOLNOTEC.Devices
 		{
 			get => _State;
 		}
-		private void set_State(YoLinkState value)
+		private void setState(YoLinkState value)
 		{
 			_State = value;
 		}

@@ -59,7 +59,7 @@ namespace SOLNOTEC.License
 			_atStart = atStart;
 
 			// A switch that is on from the start begins logging at once, before Start has run.
-			set_isOn( atStart );
+			setIsOn( atStart );
 
 			if (isOn) { startDebug(); }
 		}
@@ -69,7 +69,7 @@ namespace SOLNOTEC.License
 		{
 			get => _debug;
 		}
-		private void set_Logger(SOLNOTECLogger value)
+		private void setLogger(SOLNOTECLogger value)
 		{
 			_debug = value;
 		}
@@ -79,7 +79,7 @@ namespace SOLNOTEC.License
 		{
 			get => _isOn;
 		}
-		private void set_isOn(bool value)
+		private void setIsOn(bool value)
 		{
 			_isOn = value;
 		}
@@ -89,7 +89,7 @@ namespace SOLNOTEC.License
 		{
 			get => _driverVersion;
 		}
-		private void set_driverVersion(string value)
+		private void setDriverVersion(string value)
 		{
 			_driverVersion = value;
 		}
@@ -118,8 +118,8 @@ namespace SOLNOTEC.License
 			string folder = _Assembly.GetName().Name;
 
 			// Version - what the driver is, with a default when it is unknown
-			set_driverVersion( SOLNOTECLicenseFiles.driverVersion( _Assembly ) );
-			if( driverVersion == String.Empty ) { set_driverVersion( "0.0.0.0" ); }
+			setDriverVersion( SOLNOTECLicenseFiles.driverVersion( _Assembly ) );
+			if( driverVersion == String.Empty ) { setDriverVersion( "0.0.0.0" ); }
 
 			onConsole?.Invoke( "[SOLNOTECDebugSwitch] -- Start - file " + folder );
 
@@ -211,7 +211,7 @@ namespace SOLNOTEC.License
 				// Message - the switch changed
 				CrestronConsole.PrintLine( _module + " - " + driverVersion + " - switch is " + (state ? "on" : "off") );
 
-				set_isOn( state );
+				setIsOn( state );
 
 				// Turning off does not stop the log; only Dispose stops it.
 				if( state ) { startDebug(); }

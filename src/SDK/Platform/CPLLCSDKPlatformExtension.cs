@@ -10,8 +10,6 @@
 #region using
 
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
-using Crestron.SimplSharp.Reflection;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Extension;

@@ -10,7 +10,6 @@
  */
 #region using
 
-using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.Support;
