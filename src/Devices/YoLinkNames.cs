@@ -45,7 +45,7 @@ namespace SOLNOTEC.Devices
 		public const string ValSTATEALARM = "COSmokeSensor";
 		public const string ValVIBRATIONSENSOR = "VibrationSensor";
 		public const string ValOUTLET = "PowerFailureAlarm";
-		public const string ValSWITCH = "Outlet";
+		public const string ValSWITCH = "Switch";
 		public const string ValGARAGEDOOR = "GarageDoor";
 		public const string ValMULTIOUTLET = "MultiOutlet";
 		public const string ValSMARTREMOTER = "SmartRemoter";

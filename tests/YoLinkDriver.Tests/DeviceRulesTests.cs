@@ -102,10 +102,10 @@ public class DeviceRulesTests
 		Assert.True(meter.isOn);
 		Assert.True(meter.isValve);
 		Assert.Equal(SOLNOTECMoveState.Extending, meter.state);
-		YoLinkRelay outlet = (YoLinkRelay)create("Outlet", "{state:'closed'}").Single();
+		Assert.Equal(SOLNOTECSwitchCat.Switch, siren.Category);
+		YoLinkRelay outlet = (YoLinkRelay)create("MultiOutlet", "{state:'closed'}").Single();
 		Assert.False(outlet.isOn);
-		Assert.Equal(SOLNOTECSwitchCat.Switch, outlet.Category);
-		Assert.Equal(SOLNOTECSwitchCat.Toggle, ((YoLinkRelay)create("GarageDoor", "{}").Single()).Category);
+		Assert.Equal(SOLNOTECSwitchCat.Toggle, outlet.Category);
 	}
 
 	[Fact]
