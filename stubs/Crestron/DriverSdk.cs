@@ -37,19 +37,6 @@ namespace Crestron.DeviceDrivers.SDK
 			if (old != null) { DeviceUnpaired?.Invoke( old ); }
 			DevicePaired?.Invoke( device );
 		}
-
-		// RemovePairedDevice - the driver withdraws a device
-		public void RemovePairedDevice(string id)
-		{
-			ExtensionDevice old;
-			lock (_guard)
-			{
-				old = _paired.FirstOrDefault( d => d.Id == id );
-				if (old == null) { return; }
-				_paired.Remove( old );
-			}
-			DeviceUnpaired?.Invoke( old );
-		}
 	}
 }
 
@@ -61,7 +48,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 	using Crestron.DeviceDrivers.EntityModel.Data;
 
 	// DeviceUxCategory - how the host shows a paired device
-	public enum DeviceUxCategory { Light, Lock, Thermostat, ButtonList, Sensor, BinarySensor, Switch, Outlet }
+	public enum DeviceUxCategory { Light, Lock, Thermostat, ButtonList, Sensor, BinarySensor, Switch, Valve, Outlet }
 
 	// ExtensionDevice - the host's view of one paired device: named properties that the driver sets
 	//   and commits, and commands that the host's users send to it
@@ -99,6 +86,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 		public string StepId { get; set; }
 		public string Type { get; set; }
 		public string Label { get; set; }
+		public string Description { get; set; }
 		public object DefaultValue { get; set; }
 		public bool Required { get; set; }
 		public bool Masked { get; set; }
