@@ -73,11 +73,11 @@ namespace SOLNOTEC.SDK.Platform
 		// error - messages for the installer
 		protected static class error
 		{
-			public const string MethodIO = "The UAID or the Secret Key is not accepted.";
+			public const string MethodIO = "The UAID and the Secret Key go together.";
 			public const string UINameURL = "Enter both the UAID and the Secret Key.";
 			public const string UIHubAddr = "Enter the local hub's address.";
 			public const string UITokenEmpty = "Enter the local hub's Net ID.";
-			public const string UITokenInvalid = "The YoLink service no longer accepts the UAID and the Secret Key.";
+			public const string UITokenInvalid = "The YoLink service does not accept the UAID and the Secret Key.";
 			public const string linkKo = "The local hub does not answer at this address.";
 			public const string Hub = "The YoLink service cannot be reached.";
 		}
@@ -201,12 +201,12 @@ namespace SOLNOTEC.SDK.Platform
 			_errors[field] = message;
 		}
 
-		// invalidToken - the credentials were refused: mark the fields that error.MethodIO marks
+		// invalidToken - the credentials were refused: mark the fields tied to error.MethodIO
 		protected void invalidToken()
 		{
 			onConsole?.Invoke( "[CPLLCSDKPlatform] -- invalidToken" );
 
-			foreach (string field in discoveryOptions.errorFields( error.MethodIO )) { invalidOption( field, error.MethodIO ); }
+			foreach (string field in discoveryOptions.errorFields( error.MethodIO )) { invalidOption( field, error.UITokenInvalid ); }
 		}
 
 		// onError - an error for the installer that no apply is waiting for
