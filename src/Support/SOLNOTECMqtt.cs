@@ -88,8 +88,7 @@ namespace SOLNOTEC.Support
             putString( body, "MQTT" );
             body.Add( 4 );
             body.Add( (byte)(0x02 | (hasUser ? 0x80 : 0) | (hasPassword ? 0x40 : 0)) );
-            body.Add( (byte)(keepAlive >> 8) );
-            body.Add( (byte)keepAlive );
+            putShort( body, keepAlive );
             putString( body, clientId );
             if (hasUser) { putString( body, username ); }
             if (hasPassword) { putString( body, password ); }
