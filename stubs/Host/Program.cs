@@ -8,6 +8,7 @@
  * Commands, one a line:
  *   cloud <uaid> <secret>                           set up for the YoLink cloud
  *   local <clientId> <secret> <hubAddress> <netId>  set up for a local hub
+ *   (trailing words left out of either are fields left empty)
  *   list                                            the paired devices, numbered, with their properties
  *   <n> <command> [argument]                        a user's command to paired device n
  *   quit
@@ -57,8 +58,11 @@ namespace Host
 				if (word.Length == 0) { continue; }
 				if (word[0] == "quit") { break; }
 
-				if (word[0] == "cloud" && word.Length == 3) { apply( platform, form[0].StepId, word[1], word[2], false, string.Empty, string.Empty ); }
-				else if (word[0] == "local" && word.Length == 5) { apply( platform, form[0].StepId, word[1], word[2], true, word[3], word[4] ); }
+				// Trailing words left out are fields the installer left empty
+				string field(int i) => i < word.Length ? word[i] : string.Empty;
+
+				if (word[0] == "cloud" && word.Length <= 3) { apply( platform, form[0].StepId, field( 1 ), field( 2 ), false, string.Empty, string.Empty ); }
+				else if (word[0] == "local" && word.Length <= 5) { apply( platform, form[0].StepId, field( 1 ), field( 2 ), true, field( 3 ), field( 4 ) ); }
 				else if (word[0] == "list")
 				{
 					List<ExtensionDevice> paired = resources.PairedDevices;
