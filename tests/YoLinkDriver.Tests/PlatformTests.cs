@@ -22,6 +22,7 @@ using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.YoLink.Platform;
 using Xunit;
 using YoLinkCloud;
+using static Until;
 using Act = Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction;
 
 public class PlatformTests : IDisposable
@@ -77,12 +78,6 @@ public class PlatformTests : IDisposable
 
 	object prop(string id, string name) => ext(id).Properties.TryGetValue(name, out object v) ? v : null;
 
-	static void wait(Func<bool> done, string what)
-	{
-		for (DateTime end = DateTime.UtcNow.AddSeconds(5); !done(); Thread.Sleep(50))
-			Assert.True(DateTime.UtcNow < end, "timed out: " + what);
-	}
-
 	// run - a user's command to a paired device, until its property shows want
 	void run(string id, string command, string argument, string name, object want)
 	{
@@ -90,17 +85,9 @@ public class PlatformTests : IDisposable
 		wait(() => Equals(prop(id, name), want), $"{id} {command} {argument}: {name} = {want}");
 	}
 
-	// push - report on the stand-in until the device's property shows want (MQTT comes up after linking)
-	void push(string id, string data, string name, object want)
-	{
-		for (DateTime end = DateTime.UtcNow.AddSeconds(5); ; )
-		{
-			server.Report(id, "Report", JObject.Parse(data));
-			for (int i = 0; i < 5 && !Equals(prop(id, name), want); i++) Thread.Sleep(50);
-			if (Equals(prop(id, name), want)) return;
-			Assert.True(DateTime.UtcNow < end, $"timed out: {id} {data}: {name} = {want}");
-		}
-	}
+	// push - report on the stand-in until the device's property shows want
+	void push(string id, string data, string name, object want) =>
+		Until.push(server, id, data, () => Equals(prop(id, name), want), $"{id} {data}: {name} = {want}");
 
 	// paired - one extension per device object, each of its kind, showing the device's state
 	void paired()

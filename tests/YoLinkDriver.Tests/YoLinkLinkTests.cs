@@ -18,6 +18,7 @@ using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
 using Xunit;
 using YoLinkCloud;
+using static Until;
 
 public class YoLinkLinkTests : IDisposable
 {
@@ -66,28 +67,10 @@ public class YoLinkLinkTests : IDisposable
 	// at - what the stand-in holds for a device
 	JToken at(string id, string name) => entry(id)["state"][name];
 
-	static void wait(Func<bool> done, [CallerArgumentExpression("done")] string what = null)
-	{
-		for (DateTime end = DateTime.UtcNow.AddSeconds(5); !done(); Thread.Sleep(50))
-			Assert.True(DateTime.UtcNow < end, "timed out: " + what);
-	}
-
 	static void run(Action command, Func<bool> done, [CallerArgumentExpression("done")] string what = null)
 	{
 		command();
 		wait(done, what);
-	}
-
-	// push - report on the stand-in until the device shows it (the subscription comes up after Link)
-	void push(string id, string data, Func<bool> done, [CallerArgumentExpression("done")] string what = null)
-	{
-		for (DateTime end = DateTime.UtcNow.AddSeconds(5); ; )
-		{
-			server.Report(id, "Report", JObject.Parse(data));
-			for (int i = 0; i < 5 && !done(); i++) Thread.Sleep(50);
-			if (done()) return;
-			Assert.True(DateTime.UtcNow < end, "timed out: " + what);
-		}
 	}
 
 	// linked - one onAdd per object (the three-channel switch gives three relays), then one onEnd
@@ -119,7 +102,7 @@ public class YoLinkLinkTests : IDisposable
 		Assert.True(start());
 		Assert.Equal("home-0001", yl.HomeId);
 		linked();
-		push("door1", "{state:'open'}", () => dev<YoLinkReadings>("door1").isOn);
+		push(server, "door1", "{state:'open'}", () => dev<YoLinkReadings>("door1").isOn);
 	}
 
 	[Fact]
@@ -128,7 +111,7 @@ public class YoLinkLinkTests : IDisposable
 		Assert.True(start(hub: true));
 		Assert.True(yl.isLocal);
 		linked();
-		push("motion1", "{state:'alert'}", () => dev<YoLinkReadings>("motion1").isOn);
+		push(server, "motion1", "{state:'alert'}", () => dev<YoLinkReadings>("motion1").isOn);
 	}
 
 	[Fact]
@@ -212,14 +195,14 @@ public class YoLinkLinkTests : IDisposable
 		Assert.True(start());
 		ConcurrentQueue<int> pressed = new ConcurrentQueue<int>();
 		dev<YoLinkButtons>("remote1").onPressed = (b, i) => pressed.Enqueue(i);
-		push("door1", "{state:'open'}", () => dev<YoLinkReadings>("door1").isOn);
-		push("motion1", "{state:'alert'}", () => dev<YoLinkReadings>("motion1").isOn);
-		push("leak1", "{state:'alert'}", () => dev<YoLinkReadings>("leak1").isOn);
+		push(server, "door1", "{state:'open'}", () => dev<YoLinkReadings>("door1").isOn);
+		push(server, "motion1", "{state:'alert'}", () => dev<YoLinkReadings>("motion1").isOn);
+		push(server, "leak1", "{state:'alert'}", () => dev<YoLinkReadings>("leak1").isOn);
 		YoLinkReadings th = dev<YoLinkReadings>("th1");
-		push("th1", "{temperature:25.5,humidity:61,battery:2}", () => th.temperature == 25.5);
+		push(server, "th1", "{temperature:25.5,humidity:61,battery:2}", () => th.temperature == 25.5);
 		Assert.Equal(61, th.humidity);
 		Assert.Equal(50, th.batteryLevel);
-		push("remote1", "{event:{keyMask:2,type:'Press'}}", () => !pressed.IsEmpty);
+		push(server, "remote1", "{event:{keyMask:2,type:'Press'}}", () => !pressed.IsEmpty);
 		Assert.Equal(1, pressed.First());
 	}
 
@@ -229,7 +212,7 @@ public class YoLinkLinkTests : IDisposable
 		Assert.True(start());
 		YoLinkReadings door = dev<YoLinkReadings>("door1");
 		YoLinkLight light = dev<YoLinkLight>("light1");
-		push("door1", "{state:'open'}", () => door.isOn);
+		push(server, "door1", "{state:'open'}", () => door.isOn);
 		yl.Dispose();
 		Assert.False(yl.isOnline);
 		int before = updates;
