@@ -105,7 +105,7 @@ namespace SOLNOTEC.Devices
 		void setLock(bool b)
 		{
 			onConsole?.Invoke($"YoLinkLock.setLock: {ID} - b={b}");
-			var v = b ? YoLinkState.kLock : YoLinkState.ValUNLOCK;
+			var v = b ? YoLinkState.ValSETLOCK : YoLinkState.ValUNLOCK;
 			// For a locker the payload is state: { lock: value }; for other locks the value goes
 			// directly under the state key.
 			var JSON = (isLocker()

@@ -67,6 +67,7 @@ namespace SOLNOTEC.Devices
 		public const string ValOPENED = "open";
 		public const string ValALARM = "alert";
 		public const string ValUNLOCKED = "unlocked";
+		public const string ValSETLOCK = "lock";
 		public const string ValUNLOCK = "unlock";
 		public const string ValKEYPADS = "LongPress";
 

@@ -130,7 +130,7 @@ namespace SOLNOTEC.Devices
 		// ToString - readable form for tracing
 		public override string ToString()
 		{
-			return Id + " - " + Name + " (" + Type + ", " + Model;
+			return Id + " - " + Name + " (" + Type + ", " + Model + ")";
 		}
 
 		// parse - build a record from the keys the platform sends.

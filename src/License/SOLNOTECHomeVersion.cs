@@ -112,8 +112,8 @@ namespace SOLNOTEC.License
 
 			foreach (string title in new[] { "Firmware Version ", "VERSION[=,] " })
 			{
-				// The title is escaped and must be followed by at least two dot-separated numbers.
-				version = Regex.Match( b ?? string.Empty, Regex.Escape( title ) + @"((\d+)\.(\d+)(?:\.\d+)*)" );
+				// The title is a pattern and must be followed by at least two dot-separated numbers.
+				version = Regex.Match( b ?? string.Empty, title + @"((\d+)\.(\d+)(?:\.\d+)*)" );
 
 				if (version.Success) { break; }
 			}

@@ -24,7 +24,8 @@ namespace YoLinkDriver.Tests
 				Assert.Equal( "", SOLNOTECHomeVersion.version() );
 				Assert.True( SOLNOTECHomeVersion.atLeast( 2, 8, true ) );
 
-				Environment.SetEnvironmentVariable( CrestronConsole.VersionSetting, "Firmware Version 2.8.1" );
+				// The second title form, VERSION followed by = or a comma.
+				Environment.SetEnvironmentVariable( CrestronConsole.VersionSetting, "VERSION= 2.8.1" );
 				Assert.Equal( "2.8.1", SOLNOTECHomeVersion.version() );
 				Assert.True( SOLNOTECHomeVersion.atLeast( 2, 8 ) );
 				Assert.False( SOLNOTECHomeVersion.atLeast( 2, 9 ) );
