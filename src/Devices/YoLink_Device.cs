@@ -22,21 +22,6 @@ namespace SOLNOTEC.Devices
 	public partial class YoLinkState
 	{
 		/// <summary>
-		/// Stays false until the first report passes through take, or until takeFrom copies a
-		/// record that has one.
-		/// </summary>
-		private bool _hasState = false;
-
-		private string _Id = string.Empty;
-		private string _Name = string.Empty;
-		private string _Type = string.Empty;
-		private string _Model = string.Empty;
-		private string _Token = string.Empty;
-		private string _ParentId = string.Empty;
-
-		private bool _Online = true;
-
-		/// <summary>
 		/// Guards _properties, Online and hasState so that an overlay and a read never interleave.
 		/// </summary>
 		private readonly object _guard = new();
@@ -46,81 +31,29 @@ namespace SOLNOTEC.Devices
 		private JObject _properties = new JObject();
 
 		// Id - identity given by the platform
-		public string Id
-		{
-			get => _Id;
-		}
-		private void setId(string value)
-		{
-			_Id = value;
-		}
+		public string Id { get; private set; } = string.Empty;
 
 		// Name - display label
-		public string Name
-		{
-			get => _Name;
-			set => _Name = value;
-		}
+		public string Name { get; set; } = string.Empty;
 
 		// Type - kind of device
-		public string Type
-		{
-			get => _Type;
-		}
-		private void setType(string value)
-		{
-			_Type = value;
-		}
+		public string Type { get; private set; } = string.Empty;
 
 		// Model - model of the device
-		public string Model
-		{
-			get => _Model;
-		}
-		private void setModel(string value)
-		{
-			_Model = value;
-		}
+		public string Model { get; private set; } = string.Empty;
 
 		// Token - the token used when sending commands to the device
-		public string Token
-		{
-			get => _Token;
-		}
-		private void setToken(string value)
-		{
-			_Token = value;
-		}
+		public string Token { get; private set; } = string.Empty;
 
 		// Parent - the device this one sits behind, if any
-		public string ParentId
-		{
-			get => _ParentId;
-		}
-		private void setParentId(string value)
-		{
-			_ParentId = value;
-		}
+		public string ParentId { get; private set; } = string.Empty;
 
 		// Online - whether the device is reachable
-		public bool Online
-		{
-			get => _Online;
-		}
-		private void setOnline(bool value)
-		{
-			_Online = value;
-		}
+		public bool Online { get; private set; } = true;
 
-		// HasState - a state has arrived, so the stored state is known
-		public bool hasState
-		{
-			get => _hasState;
-		}
-		private void setHasState(bool value)
-		{
-			_hasState = value;
-		}
+		// HasState - a state has arrived, so the stored state is known. It stays false until the
+		//   first report passes through take, or until takeFrom copies a record that has one.
+		public bool hasState { get; private set; }
 
 		// YoLinkState - start empty; the record is filled in as items arrive
 		public YoLinkState()
@@ -155,13 +88,13 @@ namespace SOLNOTEC.Devices
 
 			// The setters are private, so parse is the only way to give a record its identity;
 			// properties and hasState stay empty until take runs.
-			state.setId(id);
+			state.Id = id;
 			state.Name = text(o[ RawKey.Name ]);
-			state.setType(type);
+			state.Type = type;
 
-			state.setModel(text(o[ RawKey.Model ]));
-			state.setToken(text(o[ RawKey.Token ]));
-			state.setParentId(text(o[ RawKey.ParentId ]));
+			state.Model = text(o[ RawKey.Model ]);
+			state.Token = text(o[ RawKey.Token ]);
+			state.ParentId = text(o[ RawKey.ParentId ]);
 
 			return state;
 		}
@@ -195,7 +128,7 @@ namespace SOLNOTEC.Devices
 			lock( _guard )
 			{
 				// Reachability - only taken when reported as yes or no
-				if( body[ RawKey.Online ] is JToken online && online.Type == JTokenType.Boolean ) { setOnline( (bool) online ); }
+				if( body[ RawKey.Online ] is JToken online && online.Type == JTokenType.Boolean ) { Online = (bool) online; }
 
 				// Status - the nested state object, used in place of the body
 				//   when the body's properties all qualify
@@ -203,15 +136,15 @@ namespace SOLNOTEC.Devices
 
 				// Only when every top-level key of the body starts with a digit is the nested
 				// status object stored on its own. Otherwise the whole body is stored, and
-				// set_Properties unpacks any status object inside it, so one key beginning with a
+				// overlayProperties unpacks any status object inside it, so one key beginning with a
 				// letter is enough to fail the test.
 				JObject source = status != null && body.Properties().All( p => Char.IsDigit( p.Name[ 0 ] ) ) ? status : body;
 
-				set_Properties( source );
+				overlayProperties( source );
 
 				// Set even when the report held no properties, so hasState means a report arrived,
 				// not that any value is known.
-				setHasState( true );
+				hasState = true;
 			}
 		}
 
@@ -236,24 +169,24 @@ namespace SOLNOTEC.Devices
 				Name = other.Name;
 				// An empty token in the other record keeps the one stored here, while Name and
 				// Online are always taken, even when empty or false.
-				setToken( other.Token != String.Empty ? other.Token : Token );
+				Token = ( other.Token != String.Empty ? other.Token : Token );
 
-				setOnline( other.Online );
+				Online = other.Online;
 
 				// Keys present only here are kept, and keys in both take the other's value; the
 				// values come from the clone, so the other record's own tokens are not shared.
 				foreach (JProperty one in properties.Properties()) { _properties[ one.Name ] = one.Value; }
 
 				// hasState is only ever raised here, never cleared.
-				if (other.hasState) { setHasState( true ); }
+				if (other.hasState) { hasState = true; }
 			}
 		}
 
-		// set_Properties - overlay the reported properties onto the stored
+		// overlayProperties - overlay the reported properties onto the stored
 		//   ones, key by key - whatever arrives now wins
 		// Reachability is not stored as a property, and a nested status
 		// object is taken apart into its own properties.
-		private void set_Properties(JObject properties)
+		private void overlayProperties(JObject properties)
 		{
 			foreach (JProperty one in properties.Properties())
 			{
@@ -266,7 +199,7 @@ namespace SOLNOTEC.Devices
 				// The recursion flattens a status object so its keys sit beside the top-level
 				// ones; a key found in both places ends up with whichever comes later in the
 				// report.
-				if (one.Name == RawKey.Status && inner != null) { set_Properties(inner); continue; }
+				if (one.Name == RawKey.Status && inner != null) { overlayProperties(inner); continue; }
 
 				// Cloned so the stored tokens are not tied to the incoming document.
 				_properties[one.Name] = one.Value.DeepClone();
@@ -278,7 +211,7 @@ namespace SOLNOTEC.Devices
 		{
 			lock (_guard)
 			{
-				setOnline( true );
+				Online = true;
 			}
 		}
 
@@ -363,17 +296,14 @@ namespace SOLNOTEC.Devices
 	//   humidity and heat and cool set points.
 	public class YoLinkThermostat : SOLNOTEC.BaseClass.CPLLCHVACDevice, IYoLinkDevice
 	{
-		private SOLNOTECYoLink _Owner;				// service that owns this device
-		private YoLinkState _State;				// what the platform last reported
-
 		// YoLinkThermostat - start a device the platform named a thermostat
 		//   owner - service the device belongs to
 		//   state - what the platform reported for it
 		public YoLinkThermostat(SOLNOTECYoLink owner, YoLinkState state)
 		{
 			// Owner and State are set before establish and update, which read them.
-			setOwner(owner);
-			setState(state);
+			Owner = owner;
+			State = state;
 
 			YoLinkDevice.establish(this, owner, state);
 
@@ -422,24 +352,10 @@ namespace SOLNOTEC.Devices
 		}
 
 		// Owner - the service the device communicates through
-		public SOLNOTECYoLink Owner
-		{
-			get => _Owner;
-		}
-		private void setOwner(SOLNOTECYoLink value)
-		{
-			_Owner = value;
-		}
+		public SOLNOTECYoLink Owner { get; private set; }
 
 		// State - what the platform last reported for this device
-		public YoLinkState State
-		{
-			get => _State;
-		}
-		private void setState(YoLinkState value)
-		{
-			_State = value;
-		}
+		public YoLinkState State { get; private set; }
 
 		// Device - the device itself, for the common interface
 		public SOLNOTEC.BaseClass.SOLNOTECBaseDevice Device

@@ -30,8 +30,6 @@ namespace SOLNOTEC.License
 		//   means only the flag files count
 		public Func<bool> alsoOn;
 
-		private bool _isOn = false;
-
 		private Assembly _Assembly;
 		private string _module;
 
@@ -47,9 +45,6 @@ namespace SOLNOTEC.License
 		private bool _alsoState = false;
 		private bool _disposed = false;
 
-		private SOLNOTECLogger _debug = new SOLNOTECLogger();
-		private string _driverVersion = "0.0.0.0";
-
 		private object _guard = new object();
 
 		public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
@@ -59,40 +54,19 @@ namespace SOLNOTEC.License
 			_atStart = atStart;
 
 			// A switch that is on from the start begins logging at once, before Start has run.
-			setIsOn( atStart );
+			isOn = atStart;
 
 			if (isOn) { startDebug(); }
 		}
 
 		// Logger - the debug log
-		public SOLNOTECLogger Logger
-		{
-			get => _debug;
-		}
-		private void setLogger(SOLNOTECLogger value)
-		{
-			_debug = value;
-		}
+		public SOLNOTECLogger Logger { get; } = new SOLNOTECLogger();
 
 		// isOn - whether the switch is on
-		public bool isOn
-		{
-			get => _isOn;
-		}
-		private void setIsOn(bool value)
-		{
-			_isOn = value;
-		}
+		public bool isOn { get; private set; }
 
 		// driverVersion - the driver assembly's version
-		public string driverVersion
-		{
-			get => _driverVersion;
-		}
-		private void setDriverVersion(string value)
-		{
-			_driverVersion = value;
-		}
+		public string driverVersion { get; private set; } = "0.0.0.0";
 
 		// Dispose - stop the poll, the flag files and the log
 		public void Dispose()
@@ -118,8 +92,8 @@ namespace SOLNOTEC.License
 			string folder = _Assembly.GetName().Name;
 
 			// Version - what the driver is, with a default when it is unknown
-			setDriverVersion( SOLNOTECLicenseFiles.driverVersion( _Assembly ) );
-			if( driverVersion == String.Empty ) { setDriverVersion( "0.0.0.0" ); }
+			driverVersion = SOLNOTECLicenseFiles.driverVersion( _Assembly );
+			if( driverVersion == String.Empty ) { driverVersion = "0.0.0.0"; }
 
 			onConsole?.Invoke( "[SOLNOTECDebugSwitch] -- Start - file " + folder );
 
@@ -211,7 +185,7 @@ namespace SOLNOTEC.License
 				// Message - the switch changed
 				CrestronConsole.PrintLine( _module + " - " + driverVersion + " - switch is " + (state ? "on" : "off") );
 
-				setIsOn( state );
+				isOn = state;
 
 				// Turning off does not stop the log; only Dispose stops it.
 				if( state ) { startDebug(); }
