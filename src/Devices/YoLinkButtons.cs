@@ -19,7 +19,7 @@ namespace SOLNOTEC.Devices
 	{
 		/// <summary>
 		/// Receives the device and a button index from pressed: 0 to 3 for plain presses, or 4 to 7
-		/// for presses reported with the keypad resource state.
+		/// for presses reported as long presses.
 		/// </summary>
 		public System.Action<YoLinkButtons, int> onPressed;
 
@@ -63,9 +63,9 @@ namespace SOLNOTEC.Devices
 
 			usePress	= true;
 
-			// Only the plain buttons type counts as a remote; keypad and client types accepted by
+			// Only the Remote type counts as a remote; keypad and finger types accepted by
 			// isButtons still behave as single-button devices.
-			isRemote	= YoLinkDevice.isValue(state.Type, YoLinkState.ValBUTTONS);
+			isRemote	= YoLinkDevice.isValue(state.Type, YoLinkState.ValREMOTE);
 			// -- common call
 			YoLinkDevice.establish(this, owner, state);
 
@@ -84,7 +84,7 @@ namespace SOLNOTEC.Devices
 
 		public static bool isButtons(YoLinkState s)
 		{
-			return YoLinkDevice.isValue(s.Type, YoLinkState.ValBUTTONS, YoLinkState.ValKEYPAD, YoLinkState.ValCLIENT);
+			return YoLinkDevice.isValue(s.Type, YoLinkState.ValREMOTE, YoLinkState.ValKEYPAD, YoLinkState.ValFINGER);
 		}
 		#endregion
 
@@ -95,7 +95,7 @@ namespace SOLNOTEC.Devices
 			if (!isRemote)
 				return new List<string>() {"Press A"};
 			// A remote lists four BTN labels followed by four LED labels, so list index 4 + i
-			// matches the offset that pressed uses for keypad presses.
+			// matches the offset that pressed uses for long presses.
 			var names = Enumerable.Range(1, cRemoteButtons).Select(i => $"BTN {i}").ToList();
 			names.AddRange(Enumerable.Range(1, cRemoteButtons).Select(i => $"LED {i}"));
 			return names;
@@ -125,22 +125,22 @@ namespace SOLNOTEC.Devices
 					return;
 				// The payload may sit at the top level or be nested under the state value object;
 				// when neither place holds an object, the event is ignored.
-				var od = data?[YoLinkState.kMessageData]
-				   ?? (data?[YoLinkState.kStateValue] as JObject)?[YoLinkState.kMessageData];
+				var od = data?[YoLinkState.kEvent]
+				   ?? (data?[YoLinkState.kStateValue] as JObject)?[YoLinkState.kEvent];
 				if (!(od is JObject o))
 					return;
-				var sv = o[YoLinkState.kKeyData];
-				var ss = YoLinkState.text(o[YoLinkState.kResourceState]);
+				var sv = o[YoLinkState.kKeyMask];
+				var ss = YoLinkState.text(o[YoLinkState.kEventType]);
 				int pv;
 				if (sv == null || !int.TryParse(YoLinkState.text(sv), out pv))
 					return;
 
 				// Each set bit in the key mask raises one callback. For a mask of 5 (bits 0 and 2)
-				// the indexes are 0 and 2, or 4 and 6 when the resource state is the keypad value.
-				var dim = YoLinkDevice.isValue(ss, YoLinkState.ValKEYPADS);
+				// the indexes are 0 and 2, or 4 and 6 when the event type is a long press.
+				var longPress = YoLinkDevice.isValue(ss, YoLinkState.ValLONGPRESS);
 				for (int i = 0; i < cRemoteButtons; i++)
 					if ((pv & (1 << i)) != 0)
-						onPressed?.Invoke(this, dim ? cRemoteButtons + i : i);
+						onPressed?.Invoke(this, longPress ? cRemoteButtons + i : i);
 			}
 			catch (Exception ex)
 			{

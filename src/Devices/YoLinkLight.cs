@@ -67,7 +67,7 @@ namespace SOLNOTEC.Devices
 		#region instance properties	-=*=-
 		public static bool isLight(YoLinkState s)
 		{
-			return YoLinkDevice.isValue(s.Type, YoLinkState.ValDIMMABLE);
+			return YoLinkDevice.isValue(s.Type, YoLinkState.ValDIMMER);
 		}
 		#endregion	-=*=-
 

@@ -34,29 +34,29 @@ namespace SOLNOTEC.Devices
 	{
 		#region device types
 
-		public const string ValDIMMABLE = "Dimmer";
+		public const string ValDIMMER = "Dimmer";
 		public const string ValDOOR = "DoorSensor";
-		public const string ValDOORSENSOR = "GarageDoorSensor";
+		public const string ValGARAGEDOORSENSOR = "GarageDoorSensor";
 		public const string ValMOTION = "MotionSensor";
 		public const string ValLEAK = "LeakSensor";
-		public const string ValLEAK_A = "LeakSensorV2";
+		public const string ValLEAKV2 = "LeakSensorV2";
 		public const string ValTHSENSOR = "THSensor";
-		public const string ValTHSENSOR_A = "THSensorV2";
-		public const string ValSTATEALARM = "COSmokeSensor";
+		public const string ValTHSENSORV2 = "THSensorV2";
+		public const string ValCOSMOKESENSOR = "COSmokeSensor";
 		public const string ValVIBRATIONSENSOR = "VibrationSensor";
-		public const string ValOUTLET = "PowerFailureAlarm";
+		public const string ValPOWERFAILUREALARM = "PowerFailureAlarm";
 		public const string ValSWITCH = "Switch";
 		public const string ValGARAGEDOOR = "GarageDoor";
 		public const string ValMULTIOUTLET = "MultiOutlet";
 		public const string ValSMARTREMOTER = "SmartRemoter";
-		public const string ValSTATELESSVALVE = "Manipulator";
+		public const string ValMANIPULATOR = "Manipulator";
 		public const string ValWATERMETERCTR = "WaterMeterController";
 		public const string ValSIREN = "Siren";
 		public const string ValLOCK = "Lock";
 		public const string ValLOCKER = "LockV2";
-		public const string ValBUTTONS = "Remote";
+		public const string ValREMOTE = "Remote";
 		public const string ValKEYPAD = "Keypad";
-		public const string ValCLIENT = "Finger";
+		public const string ValFINGER = "Finger";
 
 		#endregion
 
@@ -69,27 +69,27 @@ namespace SOLNOTEC.Devices
 		public const string ValUNLOCKED = "unlocked";
 		public const string ValSETLOCK = "lock";
 		public const string ValUNLOCK = "unlock";
-		public const string ValKEYPADS = "LongPress";
+		public const string ValLONGPRESS = "LongPress";
 
 		#endregion
 
 		#region state keys
 
 		public const string kStateValue = "state";
-		public const string kState = "valve";
+		public const string kValve = "valve";
 		public const string kBatteryLevel = "battery";
 		public const string kBrightness = "brightness";
 		public const string kTemperature = "temperature";
 		public const string kHumidity = "humidity";
 		public const string kLock = "lock";
-		public const string kAlertType = "alarm";
-		public const string kLoadUUID = "chs";
-		public const string kAlarmBut = "sosAlarm";
-		public const string kAlarmRed = "smokeAlarm";
-		public const string kAlarmX = "gasAlarm";
-		public const string kMessageData = "event";
-		public const string kKeyData = "keyMask";
-		public const string kResourceState = "type";
+		public const string kAlarm = "alarm";
+		public const string kChannels = "chs";
+		public const string kSosAlarm = "sosAlarm";
+		public const string kSmokeAlarm = "smokeAlarm";
+		public const string kGasAlarm = "gasAlarm";
+		public const string kEvent = "event";
+		public const string kKeyMask = "keyMask";
+		public const string kEventType = "type";
 
 		#endregion
 	}
@@ -117,7 +117,7 @@ namespace SOLNOTEC.Devices
 	public static class RawValue
 	{
 		public const string thermostat = "Thermostat";
-		public const string onOff = "off";
+		public const string off = "off";
 		public const string heat = "heat";
 		public const string cool = "cool";
 		public const string auto = "auto";
@@ -133,7 +133,7 @@ namespace SOLNOTEC.Devices
 	// ClimateMode - the host's words for a thermostat's modes
 	public static class ClimateMode
 	{
-		public const string onOff = "Off";
+		public const string off = "Off";
 		public const string heat = "Heat";
 		public const string cool = "Cool";
 		public const string auto = "Auto";

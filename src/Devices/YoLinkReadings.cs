@@ -80,10 +80,10 @@ namespace SOLNOTEC.Devices
 				return YoLinkSensorKind.contact;
 			if (YoLinkDevice.isValue(s.Type, YoLinkState.ValMOTION))
 				return YoLinkSensorKind.motion;
-			if (YoLinkDevice.isValue(s.Type, YoLinkState.ValLEAK, YoLinkState.ValLEAK_A))
+			if (YoLinkDevice.isValue(s.Type, YoLinkState.ValLEAK, YoLinkState.ValLEAKV2))
 				return YoLinkSensorKind.water;
 			// -- humidity, temperature, battery
-			if (YoLinkDevice.isValue(s.Type, YoLinkState.ValTHSENSOR, YoLinkState.ValTHSENSOR_A))
+			if (YoLinkDevice.isValue(s.Type, YoLinkState.ValTHSENSOR, YoLinkState.ValTHSENSORV2))
 				return YoLinkSensorKind.none;
 			return default(YoLinkSensorKind?);
 		}

@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
 			}
 			// These flags are fixed here and decide both which field update reads and which
 			// payload setClose sends.
-			isValve		= YoLinkDevice.isValue(state.Type, YoLinkState.ValWATERMETERCTR, YoLinkState.ValSMARTREMOTER, YoLinkState.ValSTATELESSVALVE);
+			isValve		= YoLinkDevice.isValue(state.Type, YoLinkState.ValWATERMETERCTR, YoLinkState.ValSMARTREMOTER, YoLinkState.ValMANIPULATOR);
 			isSiren		= YoLinkDevice.isValue(state.Type, YoLinkState.ValSIREN);
 			// Multi-outlets and garage doors are marked as toggles; every other relay type is a
 			// plain switch.
@@ -102,14 +102,14 @@ namespace SOLNOTEC.Devices
 		public static bool isRelay(YoLinkState s)
 		{
 			return YoLinkDevice.isValue(s.Type, YoLinkState.ValSWITCH, YoLinkState.ValGARAGEDOOR, YoLinkState.ValMULTIOUTLET,
-				YoLinkState.ValSMARTREMOTER, YoLinkState.ValSTATELESSVALVE, YoLinkState.ValWATERMETERCTR, YoLinkState.ValSIREN);
+				YoLinkState.ValSMARTREMOTER, YoLinkState.ValMANIPULATOR, YoLinkState.ValWATERMETERCTR, YoLinkState.ValSIREN);
 		}
 
 		/// <summary>
-		/// These two types report their on state under the state key instead of the state value
+		/// These two types report their on state under the valve key instead of the state
 		/// key.
 		/// </summary>
-		bool isMultiChannels()
+		bool usesValveKey()
 		{
 			return YoLinkDevice.isValue(State.Type, YoLinkState.ValSMARTREMOTER, YoLinkState.ValWATERMETERCTR);
 		}
@@ -126,8 +126,8 @@ namespace SOLNOTEC.Devices
 				// when the list is shorter; a null value leaves isOn and state unchanged.
 				var sv = Channel >= 0						// device has multiple switching channels
 					? State.getList(YoLinkState.kStateValue) is var l && Channel < l.Count ? l[Channel] : null
-					: isMultiChannels()
-						? State.getString(YoLinkState.kState)
+					: usesValveKey()
+						? State.getString(YoLinkState.kValve)
 						: State.getString(YoLinkState.kStateValue);
 				if (sv == null)
 					return;
@@ -148,16 +148,16 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke($"YoLinkRelay.setClose: {ID} - b={b}");
 			JObject JSON;
-			// The checks run in order (siren, then multi-channel types, then channels), and the
+			// The checks run in order (siren, then valve-keyed types, then channels), and the
 			// first match decides the payload. A channelled outlet addresses its output with the
 			// bit mask 1 << Channel, so channel 2 sends 4.
 			if (isSiren)                                        // siren has a different YoLink API
-				JSON = new JObject() { [YoLinkState.kStateValue] = new JObject() { [YoLinkState.kAlertType] = b } };
+				JSON = new JObject() { [YoLinkState.kStateValue] = new JObject() { [YoLinkState.kAlarm] = b } };
 
-			else if (isMultiChannels())
-                JSON = new JObject() { [YoLinkState.kState] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
+			else if (usesValveKey())
+                JSON = new JObject() { [YoLinkState.kValve] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
 			else if (Channel >= 0)								// -- device has multiple switching channels
-                JSON = new JObject() { [YoLinkState.kLoadUUID] = 1 << Channel, [YoLinkState.kStateValue] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
+                JSON = new JObject() { [YoLinkState.kChannels] = 1 << Channel, [YoLinkState.kStateValue] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
 			else
                 JSON = new JObject() { [YoLinkState.kStateValue] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
 			Owner.command(this, "setState", JSON);

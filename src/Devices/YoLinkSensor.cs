@@ -49,14 +49,14 @@ namespace SOLNOTEC.Devices
 			// -- common call
 			YoLinkDevice.establish(this, owner, state);
 			// -- custom string properties
-			if (YoLinkDevice.isValue(state.Type, YoLinkState.ValDOORSENSOR))
+			if (YoLinkDevice.isValue(state.Type, YoLinkState.ValGARAGEDOORSENSOR))
 			{
 				// Only door sensors and outlets get custom texts; for any other type, TextOn and
 				// TextOff stay null.
 				TextOn  = "Opened";
 				TextOff = "Closed";
 			}
-			else if (YoLinkDevice.isValue(state.Type, YoLinkState.ValOUTLET))
+			else if (YoLinkDevice.isValue(state.Type, YoLinkState.ValPOWERFAILUREALARM))
 			{
 				TextOn	= "Open-circuit";
 				TextOff	= "Closed-circuit";
@@ -78,12 +78,12 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		bool isMultiStates()
 		{
-			return YoLinkDevice.isValue(State.Type, YoLinkState.ValSTATEALARM, YoLinkState.ValVIBRATIONSENSOR);
+			return YoLinkDevice.isValue(State.Type, YoLinkState.ValCOSMOKESENSOR, YoLinkState.ValVIBRATIONSENSOR);
 		}
 		/// <summary>
 		/// These are the alarm flags that update reads for the multi-state types.
 		/// </summary>
-		private static readonly string[] keys = new [] { YoLinkState.kAlarmBut, YoLinkState.kAlarmRed, YoLinkState.kAlarmX };
+		private static readonly string[] keys = new [] { YoLinkState.kSosAlarm, YoLinkState.kSmokeAlarm, YoLinkState.kGasAlarm };
 
 		public override string ToString()
 		{
@@ -93,7 +93,7 @@ namespace SOLNOTEC.Devices
 
 		public static bool isSensor(YoLinkState s)
 		{
-			return YoLinkDevice.isValue(s.Type, YoLinkState.ValDOORSENSOR, YoLinkState.ValSTATEALARM, YoLinkState.ValVIBRATIONSENSOR, YoLinkState.ValOUTLET);
+			return YoLinkDevice.isValue(s.Type, YoLinkState.ValGARAGEDOORSENSOR, YoLinkState.ValCOSMOKESENSOR, YoLinkState.ValVIBRATIONSENSOR, YoLinkState.ValPOWERFAILUREALARM);
 		}
 		#endregion
 

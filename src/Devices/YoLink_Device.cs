@@ -325,7 +325,7 @@ namespace SOLNOTEC.Devices
 			// Modes - system word, word the device uses
 			modes = new Dictionary<string, string>()
 			{
-				{ ClimateMode.onOff, RawValue.onOff },
+				{ ClimateMode.off, RawValue.off },
 
 				{ ClimateMode.heat, RawValue.heat },
 				{ ClimateMode.cool, RawValue.cool },
@@ -414,9 +414,9 @@ namespace SOLNOTEC.Devices
 				// A missing mode leaves isOn and currentMode as they were.
 				if (mode != null)
 				{
-					// Off only when the word matches RawValue.onOff through isValue; any other
+					// Off only when the word matches RawValue.off through isValue; any other
 					// word, known or not, counts as on.
-					isOn = !YoLinkDevice.isValue(mode, RawValue.onOff);
+					isOn = !YoLinkDevice.isValue(mode, RawValue.off);
 
 					currentMode = toValue(modes, mode);
 				}

@@ -154,7 +154,7 @@ public class DeviceRulesTests
 	{
 		YoLinkThermostat t = (YoLinkThermostat)create("Thermostat", "{state:{mode:'off',fan:'on',lowTemp:20,highTemp:24,temperature:21}}").Single();
 		Assert.False(t.isOn);
-		Assert.Equal(ClimateMode.onOff, t.currentMode);
+		Assert.Equal(ClimateMode.off, t.currentMode);
 		Assert.Equal(FanMode.on, t.currentFanMode);
 		Assert.Equal(22, t.auto.value);
 		t.setAutoTemp(23);
