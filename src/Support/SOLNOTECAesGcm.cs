@@ -8,7 +8,6 @@
  */
 #region using
 
-using Crestron.SimplSharp;
 using System;
 using System.Linq;
 using System.Security.Cryptography;
@@ -56,24 +55,23 @@ namespace SOLNOTEC.Support {
             using (Aes _aes = aesFrom(key))
             using (ICryptoTransform _enc = _aes.CreateEncryptor()) {
                 // H = E(K, 16 zero bytes), the GHASH key.
-                Byte[] _h = getBlockCipher(_enc, new Byte[tagLength]);
-                Byte[] _t;
-                Byte[] _counter = getGHashCounter(iv);
+                Byte[] _h = encryptBlock(_enc, new Byte[tagLength]);
+                Byte[] _counter = initialCounter(iv);
                 // Counter mode starts at J0+1 because the helper increments before each block; a
                 // null plaintext is treated as empty.
-                Byte[] _cip = getBlockCipher(_enc, _counter, plain ?? new byte[0]);
+                Byte[] _cip = counterMode(_enc, _counter, plain ?? new byte[0]);
                 // E(K,J0) is the mask XORed onto the GHASH result to form the tag.
-                Byte[] _tag = getBlockCipher(_enc, _counter);
+                Byte[] _tag = encryptBlock(_enc, _counter);
                 // GHASH covers the aad and then the ciphertext; a null aad is treated as empty.
-                Byte[] _s = getBlockCipher(_h, aad ?? new Byte[0], _cip);
-                _t = new Byte[_cip.Length + tagLength];
+                Byte[] _s = ghash(_h, aad ?? new Byte[0], _cip);
+                Byte[] _result = new Byte[_cip.Length + tagLength];
                 // Build the GCM authentication tag
                 for (Int32 _k = 0; _k < tagLength; _k++) _tag[_k] ^= _s[_k];
                 // The tag is masked in the loop above, then written after the ciphertext, so a
                 // 5-byte plaintext gives 5 + 16 = 21 bytes.
-                System.Buffer.BlockCopy(_cip, 0, _t, 0, _cip.Length);
-                System.Buffer.BlockCopy(_tag, 0, _t, _cip.Length, tagLength);
-                return _t;
+                Buffer.BlockCopy(_cip, 0, _result, 0, _cip.Length);
+                Buffer.BlockCopy(_tag, 0, _result, _cip.Length, tagLength);
+                return _result;
             }
         }
 
@@ -91,13 +89,13 @@ namespace SOLNOTEC.Support {
             if (cipherAndTag == null || cipherAndTag.Length < tagLength) return null;
             using (Aes _aes = aesFrom(key))
             using (ICryptoTransform _enc = _aes.CreateEncryptor()) {
-                Byte[] _hashSubKey = getBlockCipher(_enc, new Byte[tagLength]);
-                Byte[] _counter = getGHashCounter(iv);
+                Byte[] _hashSubKey = encryptBlock(_enc, new Byte[tagLength]);
+                Byte[] _counter = initialCounter(iv);
                 // The ciphertext is everything before the last 16 bytes.
                 Byte[] _cipherUnit = new Byte[cipherAndTag.Length - tagLength];
-                System.Buffer.BlockCopy(cipherAndTag, 0, _cipherUnit, 0, _cipherUnit.Length);
-                Byte[] _tagUnit = getBlockCipher(_enc, _counter);
-                Byte[] _hash = getBlockCipher(_hashSubKey, aad ?? new Byte[0], _cipherUnit);
+                Buffer.BlockCopy(cipherAndTag, 0, _cipherUnit, 0, _cipherUnit.Length);
+                Byte[] _tagUnit = encryptBlock(_enc, _counter);
+                Byte[] _hash = ghash(_hashSubKey, aad ?? new Byte[0], _cipherUnit);
                 Int32 _delta = 0;
                 // Constant time compare of the authentication tag
                 Int32 _i;
@@ -107,7 +105,7 @@ namespace SOLNOTEC.Support {
                 for (_i = 0; _i < tagLength; _i++) _delta |= _tagUnit[_i] ^ _hash[_i] ^ cipherAndTag[_cipherUnit.Length + _i];
                 // Decryption happens only after the tag matches. Counter mode is its own inverse,
                 // so the same helper decrypts.
-                return _delta != 0 ? null : getBlockCipher(_enc, _counter, _cipherUnit);
+                return _delta != 0 ? null : counterMode(_enc, _counter, _cipherUnit);
             }
         }
 
@@ -124,7 +122,7 @@ namespace SOLNOTEC.Support {
             _aes.Key = key;
             return _aes;
         }
-        private static Byte[] getBlockCipher(ICryptoTransform enc, Byte[] block) {
+        private static Byte[] encryptBlock(ICryptoTransform enc, Byte[] block) {
             var _out = new Byte[tagLength];
             // Only the first 16 bytes of block are read.
             if (enc.TransformBlock(block, 0, tagLength, _out, 0) != tagLength) 
@@ -132,18 +130,18 @@ namespace SOLNOTEC.Support {
             return _out;
         }
 
-        private static Byte[] getGHashCounter(Byte[] iv) {
+        private static Byte[] initialCounter(Byte[] iv) {
             // Exactly 12 bytes are required; anything else throws ArgumentException.
             if (iv == null || iv.Length != ivLength)
                 throw new ArgumentException("YoLink cipher uses a " + ivLength + " byte iv", nameof(iv));
             var _j0 = new Byte[tagLength];
-            System.Buffer.BlockCopy(iv, 0, _j0, 0, ivLength);
+            Buffer.BlockCopy(iv, 0, _j0, 0, ivLength);
             // J0 = IV || 00 00 00 01, with bytes 12 to 14 left at zero.
             _j0[15] = 1;
             return _j0;
         }
 
-        private static Byte[] getBlockCipher(ICryptoTransform enc, Byte[] counter, Byte[] data) {
+        private static Byte[] counterMode(ICryptoTransform enc, Byte[] counter, Byte[] data) {
             var _out = new Byte[data.Length];
             // Cloned so that the caller's J0 is left unchanged; encrypt and decrypt reuse it for
             // the tag.
@@ -155,7 +153,7 @@ namespace SOLNOTEC.Support {
                 // Increments bytes 15 down to 12 as a big-endian 32-bit counter. For example, ..00
                 // 00 00 FF becomes ..00 00 01 00, and the carry never reaches the IV bytes.
                 for (Int32 _k = 15; _k >= ivLength; _k--) if (++_block[_k] != 0) break;
-                var _keystream = getBlockCipher(enc, _block);
+                var _keystream = encryptBlock(enc, _block);
                 // The last block uses only the keystream bytes it needs; 20 bytes of data take one
                 // full block and then 4 bytes.
                 Int32 _j = Math.Min(tagLength, data.Length - _i);
@@ -163,47 +161,47 @@ namespace SOLNOTEC.Support {
             }
             return _out;
         }
-        private static Byte[] getBlockCipher(Byte[] h, Byte[] aad, Byte[] c) {
+        private static Byte[] ghash(Byte[] h, Byte[] aad, Byte[] c) {
             // Convert H
             UInt64 _z, _v;
-            Int32 _i_; 
-            Byte[] _v_, _c;
-            var _hh = getBlockCipherUtil(h, 0);
+            Int32 _offset; 
+            Byte[] _chunk, _hash;
+            var _hh = readUInt64(h, 0);
             // The 128-bit GHASH state is held as _z (high 64 bits) and _v (low 64 bits), starting
             // at zero.
-            var _hl = getBlockCipherUtil(h, 8); _z = 0; _v = 0;
+            var _hl = readUInt64(h, 8); _z = 0; _v = 0;
             var _blocks = new Byte[][] { aad, c };
             // To mix
             foreach (var _block in _blocks) {
-                for (_i_ = 0; _i_ < _block.Length; _i_ += tagLength) {
-                    _v_ = new Byte[tagLength];
+                for (_offset = 0; _offset < _block.Length; _offset += tagLength) {
+                    _chunk = new Byte[tagLength];
                     // Each 16-byte chunk is zero-padded before it is XORed in. aad and ciphertext
                     // are padded separately, and each chunk is then multiplied by H.
-                    System.Buffer.BlockCopy(_block, _i_, _v_, 0, Math.Min(tagLength, _block.Length - _i_));
-                    _z ^= getBlockCipherUtil(_v_, 0);
-                    _v ^= getBlockCipherUtil(_v_, 8);
-                    getBlockCipherUtil(ref _z, ref _v, _hh, _hl);
+                    Buffer.BlockCopy(_block, _offset, _chunk, 0, Math.Min(tagLength, _block.Length - _offset));
+                    _z ^= readUInt64(_chunk, 0);
+                    _v ^= readUInt64(_chunk, 8);
+                    multiply(ref _z, ref _v, _hh, _hl);
                 }
             }
             //
             _z ^= (UInt64)aad.Length * 8; // data sizes to bits
             _v ^= (UInt64)c.Length * 8;
             // mix the lengths
-            getBlockCipherUtil(ref _z, ref _v, _hh, _hl);
-            _c = new Byte[tagLength];  // output hash
+            multiply(ref _z, ref _v, _hh, _hl);
+            _hash = new Byte[tagLength];
             // The state is written big-endian as the 16-byte hash.
-            getBlockCipherUtil(_z, _c, 0);
-            getBlockCipherUtil(_v, _c, 8);
-            return _c;
+            writeUInt64(_z, _hash, 0);
+            writeUInt64(_v, _hash, 8);
+            return _hash;
         }
 
         // multiply in GF(2^128)
-        private static void getBlockCipherUtil(ref UInt64 x0, ref UInt64 x1,
-                                               UInt64 yH, UInt64 yL) {
+        private static void multiply(ref UInt64 x0, ref UInt64 x1,
+                                    UInt64 yH, UInt64 yL) {
             // X·Y in GF(2^128): V starts as Y, and for each bit of X from the most significant, Z
             // ^= V when the bit is set. V is then shifted right by one bit.
-            var _zH = (UInt64)0;
-            var _zL = (UInt64)0;
+            var _zH = 0UL;
+            var _zL = 0UL;
             var _vH = yH;
             var _vL = yL;
             // mix MSB to LSB
@@ -226,14 +224,14 @@ namespace SOLNOTEC.Support {
             x1 = _zL;
         }
 
-        private static UInt64 getBlockCipherUtil(Byte[] b, Int32 off) {
-            var _n = (UInt64)0;
+        private static UInt64 readUInt64(Byte[] b, Int32 off) {
+            var _n = 0UL;
             // Reads 8 bytes from off as a big-endian integer.
             for (var _i = 0; _i < 8; _i++) _n = (_n << 8) | b[off + _i];
             return _n;
         }
 
-        private static void getBlockCipherUtil(UInt64 v, Byte[] t, Int32 off) {
+        private static void writeUInt64(UInt64 v, Byte[] t, Int32 off) {
             // Writes v as 8 big-endian bytes from off, lowest byte last.
             for (Int32 _k = 7; _k >= 0; _k--) {
                 t[off + _k] = (Byte)v;
