@@ -54,21 +54,20 @@ namespace SOLNOTEC.SDK.Platform
 		}
 
 		// The ids of the local hub's fields (inputLocalCB, inputIPCB, inputTokenCB), and each field's
-		//   label (inputNameCB, inputURLCB, inputLocalCBE, inputIPEBC, inputTokenEBC) and help text
-		//   (inputNameECB, inputURLEBC, inputLocalEF, inputIPEF, inputTokenEF)
-		protected const string inputNameCB = "UAID";
-		protected const string inputNameECB = "The UAID of the YoLink account (YoLink app: Account, Advanced Settings, User Access Credentials).";
-		protected const string inputURLCB = "Secret Key";
-		protected const string inputURLEBC = "The Secret Key that goes with the UAID.";
+		//   label (input...Label) and help text (input...Help)
+		protected const string inputNameLabel = "UAID";
+		protected const string inputNameHelp = "The UAID of the YoLink account (YoLink app: Account, Advanced Settings, User Access Credentials).";
+		protected const string inputURLLabel = "Secret Key";
+		protected const string inputURLHelp = "The Secret Key that goes with the UAID.";
 		protected const string inputLocalCB = "localHub";
-		protected const string inputLocalCBE = "Use a local hub";
-		protected const string inputLocalEF = "Talk to a YoLink local hub on this network instead of the YoLink cloud.";
+		protected const string inputLocalLabel = "Use a local hub";
+		protected const string inputLocalHelp = "Talk to a YoLink local hub on this network instead of the YoLink cloud.";
 		protected const string inputIPCB = "hubAddress";
-		protected const string inputIPEBC = "Hub address";
-		protected const string inputIPEF = "The local hub's IP address or host name.";
+		protected const string inputIPLabel = "Hub address";
+		protected const string inputIPHelp = "The local hub's IP address or host name.";
 		protected const string inputTokenCB = "netId";
-		protected const string inputTokenEBC = "Net ID";
-		protected const string inputTokenEF = "The local hub's Net ID.";
+		protected const string inputTokenLabel = "Net ID";
+		protected const string inputTokenHelp = "The local hub's Net ID.";
 
 		// error - messages for the installer
 		protected static class error

@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
             // then returns without linking, and an apply already inside Link does not store its
             // settings.
             _disposing = true;
-            _platform?.Dispose();
+            _yoLink?.Dispose();
             base.Dispose();
         }
 
@@ -102,9 +102,9 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
         /// The hub object, created by the first apply whose fields are complete and reused by every
         /// later apply.
         /// </summary>
-        private          SOLNOTECYoLink       _platform  = null;
+        private          SOLNOTECYoLink       _yoLink  = null;
         /// <summary>
-        /// The name|url|address|token string of the last successful Link; empty means no link is
+        /// The UAID|secret|address|Net ID string of the last successful Link; empty means no link is
         /// current.
         /// </summary>
         private volatile String            _goodInfo  = String.Empty;
@@ -123,7 +123,7 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
             base.handleDebug();
             // The hub object keeps its own console delegate, so it must be handed the new one
             // whenever debugging changes.
-            _platform?.setConsole(onConsole);
+            _yoLink?.setConsole(onConsole);
         }
 
         #endregion
@@ -141,13 +141,13 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
             //
             discoveryOptions	   .addStep(discoveryCB);
             discoveryOptions	   .addLM(dummy.URL);
-            discoveryOptions	   .addString(dis.Name,inputNameCB, inputNameECB,String.Empty);
-            discoveryOptions	   .addString(dis.URL,inputURLCB, inputURLEBC,String.Empty, false, true);
+            discoveryOptions	   .addString(dis.Name,inputNameLabel, inputNameHelp,String.Empty);
+            discoveryOptions	   .addString(dis.URL,inputURLLabel, inputURLHelp,String.Empty, false, true);
             // Ties error.MethodIO to the name and URL fields.
             discoveryOptions	   .errorsOn(error.MethodIO, new String[] { dis.Name, dis.URL });
-            discoveryOptions       .addBoolean(inputLocalCB, inputLocalCBE,inputLocalEF,false);
-            discoveryOptions       .addString(inputIPCB, inputIPEBC, inputIPEF, String.Empty);
-            discoveryOptions       .addString(inputTokenCB, inputTokenEBC, inputTokenEF, String.Empty);
+            discoveryOptions       .addBoolean(inputLocalCB, inputLocalLabel,inputLocalHelp,false);
+            discoveryOptions       .addString(inputIPCB, inputIPLabel, inputIPHelp, String.Empty);
+            discoveryOptions       .addString(inputTokenCB, inputTokenLabel, inputTokenHelp, String.Empty);
             discoveryOptions       .addAsLights();
             discoveryOptions       .addNativeSensors();
             discoveryOptions       .addTempScale(true, null);
@@ -202,62 +202,62 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
             onConsole?.Invoke($"Platform {platformNameCB} {apply}");
             // Null fields become empty strings, and every value is trimmed before it is checked or
             // compared.
-            String _dName = (discoveryOptions.getString(dis.Name) ?? String.Empty).Trim();
-            String _dUrl  = (discoveryOptions.getString(dis.URL) ?? String.Empty).Trim();
+            String _clientId = (discoveryOptions.getString(dis.Name) ?? String.Empty).Trim();
+            String _secret  = (discoveryOptions.getString(dis.URL) ?? String.Empty).Trim();
             Boolean _isLocal = discoveryOptions.getBool(inputLocalCB);
-            // The address and token are read only in local mode. For a cloud link they are forced
-            // empty, so entries left over from local mode do not change _mix.
-            String _spec = _isLocal ? (discoveryOptions.getString(inputIPCB) ?? String.Empty).Trim() : String.Empty;
-            String _token = _isLocal ? (discoveryOptions.getString(inputTokenCB) ?? String.Empty).Trim() : String.Empty;
-            // _mix fingerprints the settings. For example, name "Hub", URL "u" and cloud mode give
-            // "Hub|u||"; if the fingerprint is the same as after the last good link, the apply
+            // The address and Net ID are read only in local mode. For a cloud link they are forced
+            // empty, so entries left over from local mode do not change _fingerprint.
+            String _hub = _isLocal ? (discoveryOptions.getString(inputIPCB) ?? String.Empty).Trim() : String.Empty;
+            String _netId = _isLocal ? (discoveryOptions.getString(inputTokenCB) ?? String.Empty).Trim() : String.Empty;
+            // _fingerprint sums up the settings. For example, UAID "Hub", secret "u" and cloud mode
+            // give "Hub|u||"; if the fingerprint is the same as after the last good link, the apply
             // returns without linking again.
-            String _mix  = _dName + "|" + _dUrl + "|" + _spec + "|" + _token;
+            String _fingerprint  = _clientId + "|" + _secret + "|" + _hub + "|" + _netId;
             try {
                         lock (_ourLocker) {
                             if (_disposing) return;
-                            if (_platform != null && _mix == _goodInfo) return;
+                            if (_yoLink != null && _fingerprint == _goodInfo) return;
                             // Fields are checked in this order: name and URL, then address, then
                             // token. The first failure marks one field and stops the apply.
-                            if(_dName == String.Empty || _dUrl == String.Empty) {
+                            if(_clientId == String.Empty || _secret == String.Empty) {
                                 invalidOption(dis.Name, error.UINameURL);
                                 return;
                             }
-                            if(_isLocal && _spec == String.Empty) {
+                            if(_isLocal && _hub == String.Empty) {
                                 invalidOption(inputIPCB, error.UIHubAddr);
                                 return;
                             }
-                            if (_isLocal && _token == String.Empty) {
+                            if (_isLocal && _netId == String.Empty) {
                                 invalidOption(inputTokenCB, error.UITokenEmpty);
                                 return;
                             }
                             // The hub object is built once; the callbacks bound here stay in place
                             // for every later apply.
-                            if(_platform == null) {
-                                _platform = new SOLNOTECYoLink();
+                            if(_yoLink == null) {
+                                _yoLink = new SOLNOTECYoLink();
                                 // Parameters stored in this assembly under controlsNameCB can
                                 // replace the cloud URL and MQTT host; a missing parameter leaves
                                 // the object's current value.
                                 var _fills = new FillIns(Assembly.GetExecutingAssembly(), controlsNameCB);
-                                _platform.cloudUrl = _fills.getParameter(AccessAPIURI, _platform.cloudUrl);
-                                _platform.mqttHost = _fills.getParameter(mqttHost, _platform.mqttHost);
+                                _yoLink.cloudUrl = _fills.getParameter(AccessAPIURI, _yoLink.cloudUrl);
+                                _yoLink.mqttHost = _fills.getParameter(mqttHost, _yoLink.mqttHost);
                                 // The port changes only when the stored text parses as an Int32;
                                 // otherwise the object's own port stays.
-                                if (Int32.TryParse(_fills.getParameter(mqttPort, String.Empty), out var _mPort)) _platform.mqttPort = _mPort;
-                                _platform.onException    = onException;
-                                _platform.onError        = onPlatformError;
-                                _platform.onInvalidIP    = onInvalidIP;
-                                _platform.onInvalidToken = onInvalidToken;
-                                _platform.onAdd          = doAdd;
-                                _platform.onUpdate       = onUpdate;
-                                _platform.onEnd          = onEnd;
-                                _platform.setConsole(onConsole);
+                                if (Int32.TryParse(_fills.getParameter(mqttPort, String.Empty), out var _mPort)) _yoLink.mqttPort = _mPort;
+                                _yoLink.onException    = onException;
+                                _yoLink.onError        = onPlatformError;
+                                _yoLink.onInvalidIP    = onInvalidIP;
+                                _yoLink.onInvalidToken = onInvalidToken;
+                                _yoLink.onAdd          = doAdd;
+                                _yoLink.onUpdate       = onUpdate;
+                                _yoLink.onEnd          = onEnd;
+                                _yoLink.setConsole(onConsole);
                             }
                         //
-                                var _same = _platform.checkLogin(_dName, _dUrl, _spec);
+                                var _login = _yoLink.checkLogin(_clientId, _secret, _hub);
                                 // Only an explicit false from checkLogin stops the apply as an
                                 // invalid token; true or null go on to Link.
-                                if (_same.HasValue && _same == false) {
+                                if (_login.HasValue && _login == false) {
                                     invalidToken();
                                     return;
                                 }
@@ -269,7 +269,7 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
                                 _ourThread = Thread.CurrentThread.ManagedThreadId;
                                 bool _worked = false;
                                 try {
-                                    _worked = _platform.Link(_dName, _dUrl, _spec, _token, apply);
+                                    _worked = _yoLink.Link(_clientId, _secret, _hub, _netId, apply);
                                 }
                                 finally {
                                     // Reset in finally, even if Link throws, so later callbacks
@@ -278,7 +278,7 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
                                 }
                                 // The fingerprint is saved only when Link succeeded and the
                                 // platform is not being disposed.
-                                if (_worked && !_disposing) _goodInfo = _mix;
+                                if (_worked && !_disposing) _goodInfo = _fingerprint;
                     }
             }
             catch (Exception ex) {
@@ -286,11 +286,11 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
             }
         }
 
-        private Boolean assumeYes() {
-            onConsole?.Invoke("Platform.assumeYes");
+        private Boolean isLocalHub() {
+            onConsole?.Invoke("Platform.isLocalHub");
             // True only when a hub object exists and reports isLocal; with no hub object it is
             // false.
-            return _platform?.isLocal == true;
+            return _yoLink?.isLocal == true;
         }
 
         private Boolean sameThread() {
@@ -313,18 +313,18 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
         /// <summary>
         /// Invalid input device
         /// </summary>
-        private void onInvalidIP() => doError(wrongInfo, wrongInfo2());
+        private void onInvalidIP() => doError(wrongInfo, wrongInfoMessage());
 
         private void wrongInfo() {
             onConsole?.Invoke("Platform::wrongInfo");
             // In local mode the hub address field is marked, and in cloud mode the name field; the
-            // message comes from wrongInfo2.
-            invalidOption(assumeYes() ? inputIPCB : dis.Name, wrongInfo2());
+            // message comes from wrongInfoMessage.
+            invalidOption(isLocalHub() ? inputIPCB : dis.Name, wrongInfoMessage());
         }
 
-        private String wrongInfo2() {
-            onConsole?.Invoke("Platform::wrongInfo2");
-            if (assumeYes()) return error.linkKo; // local
+        private String wrongInfoMessage() {
+            onConsole?.Invoke("Platform::wrongInfoMessage");
+            if (isLocalHub()) return error.linkKo; // local
             else return error.Hub;  // network
         }
 
@@ -364,21 +364,21 @@ namespace SOLNOTEC.SDK.YoLink.Platform {
                 case YoLinkButtons b: {
                                                 // Each button name becomes a one-entry string array,
                                                 // e.g. names "A" and "B" give [["A"],["B"]].
-                                                var _n = convert(b);
-                                                var _L = new CPLLCSDKPairedButtonList(this, b,
+                                                var _names = convert(b);
+                                                var _list = new CPLLCSDKPairedButtonList(this, b,
                                                                                             SOLNOTECListButtonsDevice.friendlyName,
                                                                                             null,
                                                                                             null,
                                                                                             8,
                                                                                             getDebugging(),
-                                                                                            _n);
+                                                                                            _names);
                                                 // Saved state is off and the device name is the
                                                 // title. Presses at the device are routed through
                                                 // onSOLNOTECPressed.
-                                                _L.Settings.useSaveState = false;
-                                                _L.Settings.uiTitle      = b.Name;
+                                                _list.Settings.useSaveState = false;
+                                                _list.Settings.uiTitle      = b.Name;
                                                 b.onPressed              = onSOLNOTECPressed;
-                                                return _L;
+                                                return _list;
                                                 }
                 case YoLinkReadings r:          return new CPLLCSDKPairedSensor(this, r,getDebugging(), convert(r.Kind));   
                 case YoLinkSensor s:            return new CPLLCSDKPairedBinarySensor(this, s, getDebugging(), s.TextOn, s.TextOff);
