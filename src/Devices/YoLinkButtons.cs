@@ -21,7 +21,7 @@ namespace SOLNOTEC.Devices
 		/// Receives the device and a button index from pressed: 0 to 3 for plain presses, or 4 to 7
 		/// for presses reported as long presses.
 		/// </summary>
-		public System.Action<YoLinkButtons, int> onPressed;
+		public Action<YoLinkButtons, int> onPressed;
 
 		public const int cRemoteButtons	= 4;
 
@@ -116,7 +116,7 @@ namespace SOLNOTEC.Devices
 		/// remote control, or a keypad, in other words that have buttons.
 		/// </summary>
 		/// <param name="data">device event to be processed</param>
-		public void pressed(Newtonsoft.Json.Linq.JToken data)
+		public void pressed(JToken data)
 		{
 			onConsole?.Invoke($"YoLinkButtons.pressed: {ID}");
 			try

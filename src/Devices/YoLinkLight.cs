@@ -81,7 +81,7 @@ namespace SOLNOTEC.Devices
 			try
 			{
 				YoLinkDevice.available(this, Owner, State);
-				var bv = (State.getDouble(YoLinkState.kBrightness));
+				var bv = State.getDouble(YoLinkState.kBrightness);
 				var sv = State.getString(YoLinkState.kStateValue);
 				// A missing or zero brightness leaves onLevel unchanged; a brightness of 40 gives
 				// 0.4, and anything above 100 is capped at 1.0.

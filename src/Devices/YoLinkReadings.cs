@@ -141,7 +141,7 @@ namespace SOLNOTEC.Devices
 				}
 				if (hasHumidity)								// percent humidity
 				{
-					var v = (State.getDouble(YoLinkState.kHumidity));
+					var v = State.getDouble(YoLinkState.kHumidity);
 					if (v != null)
 						humidity = (long) Math.Max(0, Math.Min(100, Math.Round(v.Value)));
 				}

@@ -15,6 +15,7 @@ namespace SOLNOTEC.Devices
 	using Crestron.DeviceDrivers.EntityModel;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
+	using SOLNOTEC.BaseClass;
 
 	// A YoLink device as it was reported: what it is, its name, whether it is
 	// reachable, and the properties it reports. Later reports are laid over
@@ -294,7 +295,7 @@ namespace SOLNOTEC.Devices
 
 	// YoLinkThermostat - a thermostat device: mode, fan, temperature,
 	//   humidity and heat and cool set points.
-	public class YoLinkThermostat : SOLNOTEC.BaseClass.CPLLCHVACDevice, IYoLinkDevice
+	public class YoLinkThermostat : CPLLCHVACDevice, IYoLinkDevice
 	{
 		// YoLinkThermostat - start a device the platform named a thermostat
 		//   owner - service the device belongs to
@@ -318,9 +319,9 @@ namespace SOLNOTEC.Devices
 
 			// Each range runs from 5 to 35 in half steps; the set commands below clamp to these
 			// bounds, while values read in update are not clamped.
-			heat = new SOLNOTEC.BaseClass.SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
-			cool = new SOLNOTEC.BaseClass.SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
-			auto = new SOLNOTEC.BaseClass.SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
+			heat = new SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
+			cool = new SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
+			auto = new SOLNOTECRange() { min = 5, max = 35, step = 0.5 };
 
 			// Modes - system word, word the device uses
 			modes = new Dictionary<string, string>()
@@ -358,7 +359,7 @@ namespace SOLNOTEC.Devices
 		public YoLinkState State { get; private set; }
 
 		// Device - the device itself, for the common interface
-		public SOLNOTEC.BaseClass.SOLNOTECBaseDevice Device
+		public SOLNOTECBaseDevice Device
 		{
 			get => this;
 		}

@@ -76,10 +76,10 @@ namespace SOLNOTEC.License
 			// Set first, so a poll or file callback arriving during teardown returns early.
 			_disposed = true;
 
-			( _poll as IDisposable )?.Dispose();
+			_poll?.Dispose();
 
-			( _file as IDisposable )?.Dispose();
-			( _filePlugin as IDisposable )?.Dispose();
+			_file?.Dispose();
+			_filePlugin?.Dispose();
 
 			Logger?.Stop();
 		}
@@ -208,43 +208,35 @@ namespace SOLNOTEC.License
 
 		// report - a flag file failed
 		//   name - where it failed
-		#region State Handler 1
 		private void report(string name, Exception exception)
 		{
 			onException?.Invoke( name, exception );
 		}
-		#endregion
 
 
 		// isSet - one of the two flag files has changed
 		//   on - the switch by that file's own reading
-		#region State Handler 2
 		private void isSet(bool on)
 		{
 			// The file's own reading is not used, because isSet rereads both files.
 			isSet();
 		}
-		#endregion
 
 
 		// reportPoll - the poll failed
 		//   name - where it failed
-		#region State Handler 3
 		private void reportPoll(string name, Exception exception)
 		{
 			onException?.Invoke( name, exception );
 		}
-		#endregion
 
 
 		// display - a message of the log, shown on the console
 		//   message - the message
-		#region State Handler 4
 		private void display(string message)
 		{
 			CrestronConsole.PrintLine( _module + " - " + message );
 		}
-		#endregion
 		#endregion
 	}
 }
