@@ -688,8 +688,8 @@ namespace SOLNOTEC.Devices
             if (onConsole != null) onConsole(string.Format("create: {0}", state));
             List<IYoLinkDevice> created = new List<IYoLinkDevice>();
             YoLinkSensorKind? kind = YoLinkReadings.kindOf(state);
-            if (YoLinkDevice.isValue(state.Type, "Switch"))
-                for (int i = 0, end = Math.Min(5, state.getList("state").Count); i < end; i++)
+            if (YoLinkDevice.isValue(state.Type, YoLinkState.ValSWITCH))
+                for (int i = 0, end = Math.Min(5, state.getList(YoLinkState.kStateValue).Count); i < end; i++)
                     created.Add(new YoLinkRelay(this, state, i));
             else if (YoLinkRelay.isRelay(state))
                 created.Add(new YoLinkRelay(this, state, -1));

@@ -101,12 +101,12 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke($"YoLinkLight.turnOn: {ID}");
 			// Turning on sends only the state, so the device chooses the brightness itself.
-			Owner.command(this, "setState", new JObject() {[YoLinkState.kStateValue] = YoLinkState.ValVALUE_ON});
+			Owner.command(this, Method.SetState, new JObject() {[YoLinkState.kStateValue] = YoLinkState.ValVALUE_ON});
 		}
 		public override void setOff()
 		{
 			onConsole?.Invoke($"YoLinkLight.turnOff: {ID}");
-			Owner.command(this, "setState", new JObject() {[YoLinkState.kStateValue] = YoLinkState.ValVALUE_OFF});
+			Owner.command(this, Method.SetState, new JObject() {[YoLinkState.kStateValue] = YoLinkState.ValVALUE_OFF});
 		}
 
 		public override void setI()
@@ -120,7 +120,7 @@ namespace SOLNOTEC.Devices
 			}
 			// -- force brightness be at least 1 to avoid reverting to per default brightness level
 			var new_I = (int) Math.Max(1, Math.Min(100, Math.Round(I * 100)));
-			Owner.command(this, "setState", new JObject()
+			Owner.command(this, Method.SetState, new JObject()
 			{
 				[YoLinkState.kStateValue] = YoLinkState.ValVALUE_ON,
 				[YoLinkState.kBrightness] = new_I,

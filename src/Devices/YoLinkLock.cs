@@ -112,7 +112,7 @@ namespace SOLNOTEC.Devices
 				? new JObject() {[YoLinkState.kStateValue] = new JObject()
 					{[YoLinkState.kLock] = v} }
 				: new JObject() {[YoLinkState.kStateValue] = v});
-			Owner.command(this, "setState", JSON);
+			Owner.command(this, Method.SetState, JSON);
 		}
 
 		public override void setLock()

@@ -160,7 +160,7 @@ namespace SOLNOTEC.Devices
                 JSON = new JObject() { [YoLinkState.kChannels] = 1 << Channel, [YoLinkState.kStateValue] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
 			else
                 JSON = new JObject() { [YoLinkState.kStateValue] = b ? YoLinkState.ValVALUE_ON : YoLinkState.ValVALUE_OFF };
-			Owner.command(this, "setState", JSON);
+			Owner.command(this, Method.SetState, JSON);
 		}
 
 		/// <summary>

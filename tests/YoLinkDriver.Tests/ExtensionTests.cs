@@ -1,6 +1,6 @@
 /*
- * Issue 5: the interlocked button list (one active choice, pressed from the host through its
- * paired extension), PlatformPair building a paired object by type name from the loaded
+ * The interlocked button list (one active choice, pressed from the host through its paired
+ * extension), PlatformPair building a paired object by type name from the loaded
  * assemblies, and a platform extension's life cycle (license, debugging, Dispose, apply).
  */
 using System;
