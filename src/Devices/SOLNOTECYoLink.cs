@@ -97,7 +97,7 @@ namespace SOLNOTEC.Devices
         /// Set while an empty resync marker waits in the receive queue, so repeated ready or tick
         /// events queue at most one marker.
         /// </summary>
-        private volatile bool collectOnce;
+        private volatile bool resyncQueued;
         /// <summary>
         /// Current access token; empty until the first successful refresh and again after tearDown.
         /// </summary>
@@ -355,9 +355,9 @@ namespace SOLNOTEC.Devices
                         return false;
                     }
                     // Once a session has existed, a transient failure retries after retrySeconds
-                    // through sessionLost. During first setup the reconnect backoff handles it
+                    // through refreshDue. During first setup the reconnect backoff handles it
                     // instead.
-                    if (tokenEstablished) taskStart(ref refreshTimer, retrySeconds, sessionLost);
+                    if (tokenEstablished) taskStart(ref refreshTimer, retrySeconds, refreshDue);
                     return null;
                 }
                 token = issued.Item1;
@@ -370,7 +370,7 @@ namespace SOLNOTEC.Devices
                     // client id and secret instead.
                     if (cloud != null) cloud.username = token;
                 }
-                taskStart(ref refreshTimer, Math.Max(retrySeconds, issued.Item2 / 2), sessionLost);
+                taskStart(ref refreshTimer, Math.Max(retrySeconds, issued.Item2 / 2), refreshDue);
                 return true;
             }
         }
@@ -379,9 +379,9 @@ namespace SOLNOTEC.Devices
         /// Timer target for token refresh. tokenHttp is null once tearDown has run, so a timer that
         /// outlives the link does nothing.
         /// </summary>
-        private void sessionLost()
+        private void refreshDue()
         {
-            if (onConsole != null) onConsole("sessionLost");
+            if (onConsole != null) onConsole("refreshDue");
             if (disposed) return;
             if (tokenHttp != null) refreshToken();
         }
@@ -937,7 +937,7 @@ namespace SOLNOTEC.Devices
             if (onConsole != null) onConsole("mqttReady");
             if (mqtt != mqttClient) return;
             mqtt.Subscribe(messagingTopic(), 0);
-            if (!mqttOpen) { mqttOpen = true; flushWaiting(); }
+            if (!mqttOpen) { mqttOpen = true; queueResync(); }
         }
 
         /// <summary>
@@ -1058,14 +1058,14 @@ namespace SOLNOTEC.Devices
         /// thread in order with the reports. If there is no receive queue, or it refuses the item,
         /// the flag is cleared and the resync timer retries in 30 seconds.
         /// </summary>
-        private void flushWaiting()
+        private void queueResync()
         {
-            if (onConsole != null) onConsole(string.Format("flushWaiting: {0}", collectOnce));
-            if (collectOnce) return;
-            collectOnce = true;
+            if (onConsole != null) onConsole(string.Format("queueResync: {0}", resyncQueued));
+            if (resyncQueued) return;
+            resyncQueued = true;
             if (receiver?.TryEnqueue(new JObject()) != true)
             {
-                collectOnce = false;
+                resyncQueued = false;
                 scheduleResync();
             }
         }
@@ -1098,7 +1098,7 @@ namespace SOLNOTEC.Devices
                 {
                     // Cleared before the resync starts, so a drop during it can queue another
                     // marker.
-                    collectOnce = false;
+                    resyncQueued = false;
                     resyncDevices(http);
                     return;
                 }
@@ -1147,7 +1147,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private void resyncTick()
         {
-            if (!disposed && mqttOpen) flushWaiting();
+            if (!disposed && mqttOpen) queueResync();
         }
 
         /// <summary>

@@ -125,21 +125,21 @@ namespace SOLNOTEC.Devices
 					return;
 				// The payload may sit at the top level or be nested under the state value object;
 				// when neither place holds an object, the event is ignored.
-				var od = data?[YoLinkState.kEvent]
+				var found = data?[YoLinkState.kEvent]
 				   ?? (data?[YoLinkState.kStateValue] as JObject)?[YoLinkState.kEvent];
-				if (!(od is JObject o))
+				if (!(found is JObject o))
 					return;
-				var sv = o[YoLinkState.kKeyMask];
-				var ss = YoLinkState.text(o[YoLinkState.kEventType]);
-				int pv;
-				if (sv == null || !int.TryParse(YoLinkState.text(sv), out pv))
+				var mask = o[YoLinkState.kKeyMask];
+				var eventType = YoLinkState.text(o[YoLinkState.kEventType]);
+				int bits;
+				if (mask == null || !int.TryParse(YoLinkState.text(mask), out bits))
 					return;
 
 				// Each set bit in the key mask raises one callback. For a mask of 5 (bits 0 and 2)
 				// the indexes are 0 and 2, or 4 and 6 when the event type is a long press.
-				var longPress = YoLinkDevice.isValue(ss, YoLinkState.ValLONGPRESS);
+				var longPress = YoLinkDevice.isValue(eventType, YoLinkState.ValLONGPRESS);
 				for (int i = 0; i < cRemoteButtons; i++)
-					if ((pv & (1 << i)) != 0)
+					if ((bits & (1 << i)) != 0)
 						onPressed?.Invoke(this, longPress ? cRemoteButtons + i : i);
 			}
 			catch (Exception ex)
